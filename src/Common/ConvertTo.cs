@@ -1,0 +1,12 @@
+namespace GalvoDex.NET.Common
+{
+	/// <summary>
+	/// Holds no members.
+	/// </summary>
+	public class ConvertTo
+	{
+		public ConvertTo()
+		{
+		}
+	}
+}
