@@ -40,6 +40,9 @@ namespace GalvoDex.NET.SimpleCUrl
 			bool displayInfo  = false;
 			UrlDownload ud    = new UrlDownload();
 
+			// Code page 1252, which DownloadPage reads with, is served only once registered.
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
 			// Any app setting present means all eight keys are read; a missing key makes ToString
 			// throw.
 			if (System.Configuration.ConfigurationSettings.AppSettings.Count > 0)
@@ -253,7 +256,7 @@ namespace GalvoDex.NET.SimpleCUrl
 				// one.
 				foreach (string i in webPage.Keys)
 				{
-					myCommand.Parameters.Add("@" + i, webPage[i]);
+					myCommand.Parameters.AddWithValue("@" + i, webPage[i]);
 				}
 
 			    myCommand.ExecuteNonQuery();
