@@ -26,6 +26,7 @@ namespace GalvoDex.NET.SimpleCUrl
 
 		private Hashtable webPage = new Hashtable();
 		private string urlPage;
+		private string fileOut = "";
 
 		[STAThread]
 		private static void Main(string[] args)
@@ -105,6 +106,7 @@ namespace GalvoDex.NET.SimpleCUrl
 			ud.Username = dbUsername;
 			ud.Password = dbPassword;
 			ud.displayInfo = displayInfo;
+			ud.fileOut = fileOut;
 
 			// Saving to the database is enabled only by a non-empty server name.
 			if (ud.Server != "")
@@ -198,6 +200,13 @@ namespace GalvoDex.NET.SimpleCUrl
 			if (!Convert.ToBoolean(webPage["successful"]))
 			{
 				return;
+			}
+
+			// Written with code page 1252, as read by DownloadPage, so the file holds the
+			// downloaded bytes.
+			if (fileOut != "")
+			{
+				File.WriteAllText(fileOut, webPage["html"].ToString(), Encoding.GetEncoding(1252));
 			}
 
 			if (databaseSave)

@@ -113,6 +113,20 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 		}
 
 		[Fact]
+		public void FileHoldsTheDownloadedBytes()
+		{
+			string file = Path.GetTempFileName();
+			File.Delete(file);
+			int exitCode;
+			Run(out exitCode, "http://www.site.test/missing.html", "/file" + file);
+			Assert.False(File.Exists(file));
+
+			Run(out exitCode, "http://www.site.test/page.html", "/file" + file);
+			Assert.Equal(page, File.ReadAllBytes(file));
+			File.Delete(file);
+		}
+
+		[Fact]
 		public void ConfigFileSuppliesTheUrlAndInfo()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
