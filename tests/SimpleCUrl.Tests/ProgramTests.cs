@@ -17,12 +17,15 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 	{
 		// "Café" with é as the single code page 1252 byte 0xE9.
 		private static byte[] page = Encoding.Latin1.GetBytes("<html><head><title>Caf\u00e9</title></head><body>Caf\u00e9</body></html>");
+		// Over 4000 characters, so SqlClient sends it in the chunked form.
+		private static string bigPage = new string('x', 5000);
 		private static Hashtable pages = new Hashtable();
 		private static int port = Serve();
 
 		private static int Serve()
 		{
 			pages["http://www.site.test/page.html"] = page;
+			pages["http://www.site.test/big.html"] = Encoding.ASCII.GetBytes(bigPage);
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			new Thread(() =>
@@ -124,6 +127,37 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 			Run(out exitCode, "http://www.site.test/page.html", "/file" + file);
 			Assert.Equal(page, File.ReadAllBytes(file));
 			File.Delete(file);
+		}
+
+		[Fact]
+		public void DatabaseSaveCallsTheProcedureWithThePageTable()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			string server = "/serverlocalhost," + ((IPEndPoint)listener.LocalEndpoint).Port;
+			StringWriter calls = new StringWriter();
+			TextWriter output = TextWriter.Synchronized(calls);
+			new Thread(() => Stubs.SqlServer.Serve(listener, output)) { IsBackground = true }.Start();
+
+			int exitCode;
+			Run(out exitCode, "http://www.site.test/big.html", "/info", server, "/dbnamepages", "/usernamesa", "/passwordpw", "/spInsertPage");
+			Assert.Equal(0, exitCode);
+			string call = calls.ToString();
+			Assert.StartsWith("InsertPage @", call);
+			Assert.Contains(" @url=http://www.site.test/big.html", call);
+			Assert.Contains(" @html=" + bigPage, call);
+			Assert.Contains(" @http_status=200", call);
+			Assert.Contains(" @successful=True", call);
+
+			// Nothing listens on a port whose listener is stopped.
+			listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			server = "/serverlocalhost," + ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			string report = Run(out exitCode, "http://www.site.test/page.html", "/info", server, "/dbnamepages", "/usernamesa", "/passwordpw", "/spInsertPage");
+			Assert.Contains("Successful: False", report);
+			Assert.Contains("Description: A network-related or instance-specific error", report);
+			Assert.Equal(1, exitCode);
 		}
 
 		[Fact]
