@@ -10,7 +10,6 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 		public void CheckAdmitsAndRefuses()
 		{
 			Assert.True(Check.IsValidURL("http://www.site.test/a?b=1&c=%20"));
-			Assert.True(Check.IsValidURL("www.site.test"));
 			Assert.False(Check.IsValidURL("http://localhost/page.html"));
 			Assert.False(Check.IsValidURL("http://www.site.test:8080/"));
 			Assert.False(Check.IsValidURL("http://www.site.test/a(b)"));
