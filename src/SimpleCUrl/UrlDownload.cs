@@ -27,6 +27,7 @@ namespace GalvoDex.NET.SimpleCUrl
 		private Hashtable webPage = new Hashtable();
 		private string urlPage;
 		private string fileOut = "";
+		private Encoding encoding;
 
 		[STAThread]
 		private static void Main(string[] args)
@@ -41,22 +42,21 @@ namespace GalvoDex.NET.SimpleCUrl
 			bool displayInfo  = false;
 			UrlDownload ud    = new UrlDownload();
 
-			// Code page 1252, which DownloadPage reads with, is served only once registered.
+			// Code pages such as 1252, which DownloadPage reads with, are served only once registered.
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-			// Any app setting present means all eight keys are read; a missing key makes ToString
-			// throw.
+			// Any app setting present means all eight keys are read; a missing key counts as empty.
 			if (System.Configuration.ConfigurationSettings.AppSettings.Count > 0)
 			{
-				urlAddress = System.Configuration.ConfigurationSettings.AppSettings["/url"].ToString();
-				fileOut    = System.Configuration.ConfigurationSettings.AppSettings["/file"].ToString();
-				dbName     = System.Configuration.ConfigurationSettings.AppSettings["/dbname"].ToString();
-				dbServer   = System.Configuration.ConfigurationSettings.AppSettings["/server"].ToString();
-				dbUsername = System.Configuration.ConfigurationSettings.AppSettings["/username"].ToString();
-				dbPassword = System.Configuration.ConfigurationSettings.AppSettings["/password"].ToString();
-				spName     = System.Configuration.ConfigurationSettings.AppSettings["/spname"].ToString();
+				urlAddress = System.Configuration.ConfigurationSettings.AppSettings["/url"] ?? "";
+				fileOut    = System.Configuration.ConfigurationSettings.AppSettings["/file"] ?? "";
+				dbName     = System.Configuration.ConfigurationSettings.AppSettings["/dbname"] ?? "";
+				dbServer   = System.Configuration.ConfigurationSettings.AppSettings["/server"] ?? "";
+				dbUsername = System.Configuration.ConfigurationSettings.AppSettings["/username"] ?? "";
+				dbPassword = System.Configuration.ConfigurationSettings.AppSettings["/password"] ?? "";
+				spName     = System.Configuration.ConfigurationSettings.AppSettings["/spname"] ?? "";
 				// Any value other than "true" or "false" leaves displayInfo at its default.
-				string info = System.Configuration.ConfigurationSettings.AppSettings["/info"].ToString().ToLower();
+				string info = (System.Configuration.ConfigurationSettings.AppSettings["/info"] ?? "").ToLower();
 				if (info == "true" || info =="false")
 				{
 					displayInfo = Convert.ToBoolean(info);
@@ -202,11 +202,11 @@ namespace GalvoDex.NET.SimpleCUrl
 				return;
 			}
 
-			// Written with code page 1252, as read by DownloadPage, so the file holds the
-			// downloaded bytes.
+			// Written with the encoding DownloadPage read with, so the file holds the downloaded
+			// bytes.
 			if (fileOut != "")
 			{
-				File.WriteAllText(fileOut, webPage["html"].ToString(), Encoding.GetEncoding(1252));
+				File.WriteAllBytes(fileOut, encoding.GetBytes(webPage["html"].ToString()));
 			}
 
 			if (databaseSave)
@@ -302,8 +302,14 @@ namespace GalvoDex.NET.SimpleCUrl
 				StreamReader reader;
 		        WebRequest request = WebRequest.Create(UrlPage);
 				HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-				// Code page 1252 is used regardless of the charset the server declares.
-				Encoding encoding = Encoding.GetEncoding(1252);
+				// The charset the server declares is used; with none, or ISO-8859-1 (the default for
+				// text), code page 1252 is.
+				encoding = Encoding.GetEncoding(1252);
+				string charset = ("" + response.CharacterSet).Trim('"').ToLower();
+				if (charset != "" && charset != "iso-8859-1")
+				{
+					encoding = Encoding.GetEncoding(charset);
+				}
 				reader = new StreamReader(response.GetResponseStream(), encoding);
 				String html = reader.ReadToEnd();
 				webPage["http_description"] = response.StatusDescription;

@@ -17,15 +17,20 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 	{
 		// "Café" with é as the single code page 1252 byte 0xE9.
 		private static byte[] page = Encoding.Latin1.GetBytes("<html><head><title>Caf\u00e9</title></head><body>Caf\u00e9</body></html>");
+		// Served as UTF-8, which code page 1252 would misread.
+		private static byte[] utf8Page = Encoding.UTF8.GetBytes("<title>Caf\u00e9 \u20ac</title>");
 		// Over 4000 characters, so SqlClient sends it in the chunked form.
 		private static string bigPage = new string('x', 5000);
 		private static Hashtable pages = new Hashtable();
+		private static Hashtable types = new Hashtable();
 		private static int port = Serve();
 
 		private static int Serve()
 		{
 			pages["http://www.site.test/page.html"] = page;
 			pages["http://www.site.test/big.html"] = Encoding.ASCII.GetBytes(bigPage);
+			pages["http://www.site.test/utf8.html"] = utf8Page;
+			types["http://www.site.test/utf8.html"] = "text/html; charset=utf-8";
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			new Thread(() =>
@@ -43,7 +48,7 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 						}
 						byte[] body = (byte[])pages[url];
 						string head = body == null ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n" :
-							"HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nServer: TestServer\r\nContent-Length: " + body.Length + "\r\n";
+							"HTTP/1.1 200 OK\r\nContent-Type: " + (types[url] ?? "text/html") + "\r\nServer: TestServer\r\nContent-Length: " + body.Length + "\r\n";
 						byte[] headBytes = Encoding.ASCII.GetBytes(head + "Connection: close\r\n\r\n");
 						stream.Write(headBytes, 0, headBytes.Length);
 						if (body != null)
@@ -80,12 +85,13 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 		}
 
 		[Fact]
-		public void PrintsThePageDecodedAsCodePage1252()
+		public void PrintsThePageDecodedByItsCharset()
 		{
 			int exitCode;
 			string output = Run(out exitCode, "www.site.test/page.html");
 			Assert.Contains("<title>Caf\u00e9</title>", output);
 			Assert.Equal(0, exitCode);
+			Assert.Contains("<title>Caf\u00e9 \u20ac</title>", Run(out exitCode, "http://www.site.test/utf8.html"));
 		}
 
 		[Fact]
@@ -126,6 +132,8 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 
 			Run(out exitCode, "http://www.site.test/page.html", "/file" + file);
 			Assert.Equal(page, File.ReadAllBytes(file));
+			Run(out exitCode, "http://www.site.test/utf8.html", "/file" + file);
+			Assert.Equal(utf8Page, File.ReadAllBytes(file));
 			File.Delete(file);
 		}
 
@@ -167,10 +175,10 @@ namespace GalvoDex.NET.SimpleCUrl.Tests
 			Directory.CreateDirectory(folder);
 			foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
 				File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-			string config = File.ReadAllText(Path.Combine(folder, "SimpleCUrl.dll.config"))
-				.Replace("\"/url\" value=\"\"", "\"/url\" value=\"http://www.site.test/page.html\"")
-				.Replace("\"/info\" value=\"\"", "\"/info\" value=\"true\"");
-			File.WriteAllText(Path.Combine(folder, "SimpleCUrl.dll.config"), config);
+			// A file holding only some of the keys.
+			File.WriteAllText(Path.Combine(folder, "SimpleCUrl.dll.config"), "<configuration><appSettings>" +
+				"<add key=\"/url\" value=\"http://www.site.test/page.html\" /><add key=\"/info\" value=\"true\" />" +
+				"</appSettings></configuration>");
 
 			int exitCode;
 			string output = Run(folder, out exitCode, "other");
