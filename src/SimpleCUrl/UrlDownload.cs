@@ -247,7 +247,7 @@ namespace GalvoDex.NET.SimpleCUrl
 
 		private void InsertToDatabase()
 		{
-			SqlConnection myConnection;
+			SqlConnection myConnection = null;
 			SqlCommand myCommand;
 
 			try
@@ -280,6 +280,11 @@ namespace GalvoDex.NET.SimpleCUrl
 				errorMessage = errorMessage.Replace("\n", "");
 				webPage["http_description"] = errorMessage;
 				webPage["successful"] = "False";
+				// The connection is released when the call fails too.
+				if (myConnection != null)
+				{
+					myConnection.Dispose();
+				}
 			}
 		}
 
@@ -320,6 +325,8 @@ namespace GalvoDex.NET.SimpleCUrl
 				webPage.Add("content_type", response.ContentType);
 				webPage.Add("server", response.Server);
 				webPage.Add("html_title", GetHtmlTitle(webPage["html"].ToString()));
+				reader.Close();
+				response.Close();
 				// Set last so a failure in any earlier step leaves the page marked unsuccessful.
 				webPage["successful"] = true;
 			}

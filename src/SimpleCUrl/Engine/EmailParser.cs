@@ -103,6 +103,13 @@ namespace GalvoDex.NET.SimpleCUrl.Engine
 				emailAddress = emailAddress.Replace("_at_", "@");
 			}
 
+			// dot, in the same forms as at
+			string[] dots = {"(dot)", "[dot]", "{dot}", " dot ", "_dot_"};
+			foreach (string s in dots)
+			{
+				emailAddress = emailAddress.Replace(s, ".");
+			}
+
 			return emailAddress;
 		}
 	}
