@@ -12,7 +12,7 @@ namespace GalvoDex.NET.Common
 
 		public static int HttpStatusCode(WebException e)
 		{
-			return HttpStatusCode(e.Message.ToString());
+			return HttpStatusCode(e.Message);
 		}
 
 		public static int HttpStatusCode(string e)

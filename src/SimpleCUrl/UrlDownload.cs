@@ -324,7 +324,7 @@ namespace GalvoDex.NET.SimpleCUrl
 				webPage["http_status"] = Format.HttpStatusCode(response);
 				webPage.Add("content_type", response.ContentType);
 				webPage.Add("server", response.Server);
-				webPage.Add("html_title", GetHtmlTitle(webPage["html"].ToString()));
+				webPage.Add("html_title", GetHtmlTitle(html));
 				reader.Close();
 				response.Close();
 				// Set last so a failure in any earlier step leaves the page marked unsuccessful.
@@ -338,11 +338,11 @@ namespace GalvoDex.NET.SimpleCUrl
 			//Other Http Errors
 			catch (WebException e)
 			{
-				webPage["http_description"] = Format.HttpStatusCode(e) + " - " + e.Message.ToString();
+				webPage["http_description"] = Format.HttpStatusCode(e) + " - " + e.Message;
 			}
 			catch (Exception e)
 			{
-				webPage["http_description"] = e.Message.ToString();
+				webPage["http_description"] = e.Message;
 			}
 		}
 
