@@ -263,9 +263,9 @@ namespace GalvoDex.NET.SimpleCUrl
 				// Every table key becomes a parameter "@key", so the procedure must declare
 				// exactly the keys present; a failed download adds fewer keys than a successful
 				// one.
-				foreach (string i in webPage.Keys)
+				foreach (string key in webPage.Keys)
 				{
-					myCommand.Parameters.AddWithValue("@" + i, webPage[i]);
+					myCommand.Parameters.AddWithValue("@" + key, webPage[key]);
 				}
 
 			    myCommand.ExecuteNonQuery();
